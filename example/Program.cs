@@ -29,15 +29,13 @@ namespace WebRTC_CSWrapper.Example
                 return 1;
             }
 
-            using (var output = File.Create(args[2]))
+            using var output = File.Create(args[2]);
+            var processed = new short[160];
+            for (int start = 0; start < near.Length; start += 160)
             {
-                var processed = new short[160];
-                for (int start = 0; start < near.Length; start += 160)
-                {
-                    engine.Play_int(Frame(far, start));
-                    engine.Record_int(Frame(near, start), processed, int.Parse(args[3]));
-                    output.Write(MemoryMarshal.AsBytes(processed.AsSpan(0, Math.Min(160, near.Length - start))));
-                }
+                engine.Play_int(Frame(far, start));
+                engine.Record_int(Frame(near, start), processed, int.Parse(args[3]));
+                output.Write(MemoryMarshal.AsBytes(processed.AsSpan(0, Math.Min(160, near.Length - start))));
             }
 
             int median = 0, std = 0;

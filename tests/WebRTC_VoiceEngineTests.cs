@@ -73,6 +73,7 @@ namespace WebRTC_CSWrapper.Tests
         [Fact]
         public void NoiseSuppression_SetAtInit_SwitchedOff()
         {
+            Assert.InRange(Run(Engine(1, 0), false, 200, 100, 0, 0.1f, 0, 0), 0.8, 1.2);
             var engine = Engine(1, 1);
             Assert.InRange(Run(engine, false, 200, 100, 0, 0.1f, 0, 0), 0, 0.2);
             Assert.Equal(0, engine.SetNoiseSuppression(0));

@@ -18,6 +18,7 @@ namespace WebRTC_CSWrapper.Example
             }
             short[] far = MemoryMarshal.Cast<byte, short>(File.ReadAllBytes(args[0])).ToArray();
             short[] near = MemoryMarshal.Cast<byte, short>(File.ReadAllBytes(args[1])).ToArray();
+            int delay_ms = int.Parse(args[3]);
 
             var engine = new WebRTC_VoiceEngine();
             int status = engine.Create();
@@ -34,7 +35,7 @@ namespace WebRTC_CSWrapper.Example
             for (int start = 0; start < near.Length; start += 160)
             {
                 engine.Play_int(Frame(far, start));
-                engine.Record_int(Frame(near, start), processed, int.Parse(args[3]));
+                engine.Record_int(Frame(near, start), processed, delay_ms);
                 output.Write(MemoryMarshal.AsBytes(processed.AsSpan(0, Math.Min(160, near.Length - start))));
             }
 

@@ -57,8 +57,10 @@ namespace WebRTC_CSWrapper
         public int Create()
         {
             int size = webrtc_audioprocessing_get_handlesize();
-            _handle = Marshal.AllocHGlobal(size);
-            return webrtc_audioprocessing_create(out _handle);
+            IntPtr block = Marshal.AllocHGlobal(size);
+            int ret = webrtc_audioprocessing_create(out _handle);
+            Marshal.FreeHGlobal(block);
+            return ret;
         }
 
         /// <summary>
